@@ -168,6 +168,7 @@ namespace AlraLio.DeviceServices
     [Conditional("DEBUG")]
     public void DebugToConsole()
     {
+      XRShow(Pointer);
     }
 
     /// <summary>

@@ -27,12 +27,12 @@ namespace AlraLio.DeviceServices
     /// The index is passed to the library unchecked; valid values are 0 to NumberOfMeasurements -
     /// 1.
     /// </summary>
-    public IXRMeasurementWrapper GetMeasurement(int index)
+    public IXRMeasurementColorWrapper GetMeasurement(int index)
     {
       var colorPointer = XRMeasurementSetGetMeasurementAtIndex(Pointer, index);
       // The entry belongs to the set, so the wrapper does not release it; keep the set alive while
       // it is used.
-      var measurement = new XRMeasurementWrapper(colorPointer, false);
+      var measurement = new XRMeasurementColorWrapper(colorPointer, false);
       return measurement;
     }
   }

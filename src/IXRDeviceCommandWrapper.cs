@@ -1,0 +1,9 @@
+namespace AlraLio.DeviceServices
+{
+  /// <summary>
+  /// A command for a device, as taken from a response.
+  /// </summary>
+  public interface IXRDeviceCommandWrapper : IXRBase
+  {
+  }
+}
