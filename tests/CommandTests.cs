@@ -31,7 +31,7 @@ namespace AlraLio.DeviceServices.Tests
             Assert.Equal(new[] { 52.1, -3.4, 18.0 }, set.GetMeasurement(0).NumericValues);
             Assert.Equal("Reflectance", set.GetMeasurement(1).ColorSpace);
           }
-          var withoutSet = StandIn.Answer(center, device, () => device.SendSetAttributeCommand("Gain", "1"));
+          var withoutSet = StandIn.Answer(center, device, () => device.SendSetAttributeCommand("Exposure", "1"));
           Assert.Null(withoutSet.CopyMeasurementSetWrapper());
         }
       }
