@@ -401,7 +401,10 @@ static obj *measure(obj *device)
     set_attribute(color, "ColorId", number_string(++color_ids));
     set_attribute(color, "DateSince1970", number_string(time(NULL)));
     for (int i = 0; i < 3; i++)
-      if (attribute(device, copied[i])) set_attribute(color, copied[i], XRRetain(attribute(device, copied[i])));
+    {
+      obj *copy = attribute(device, copied[i]);
+      if (copy) set_attribute(color, copied[i], XRRetain(copy));
+    }
     append(set, color);
   }
   free(samples);
