@@ -14,16 +14,16 @@ namespace AlraLio.DeviceServices
     /// </summary>
     public delegate void AddDeviceObserverDelegate(GCHandle observer, string observedDeviceName, XRDeviceCenterDeviceCallback callback);
 
-    [DllImport(AlraLioDeviceDllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(AlraLioDeviceDllName, CallingConvention = CallingConvention.Cdecl)]
     private static extern IntPtr XRDeviceCenterGetDistributedCenter();
 
-    [DllImport(AlraLioDeviceDllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(AlraLioDeviceDllName, CallingConvention = CallingConvention.Cdecl)]
     private static extern void XRDeviceCenterRegisterSourceName(IntPtr deviceCenter, IntPtr sourceAppName);
 
-    [DllImport(AlraLioDeviceDllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(AlraLioDeviceDllName, CallingConvention = CallingConvention.Cdecl)]
     private static extern sbyte XRDeviceCenterRegisterDeviceObserver(IntPtr deviceCenter, IntPtr observer, IntPtr observedDeviceName, XRDeviceCenterDeviceCallback callback);
 
-    [DllImport(AlraLioDeviceDllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(AlraLioDeviceDllName, CallingConvention = CallingConvention.Cdecl)]
     private static extern void XRDeviceCenterUnregisterDeviceObserver(IntPtr dc, IntPtr observer, IntPtr observedDeviceName);
 
     public delegate void AddCommandResponseObserverDelegate(GCHandle observer, string observedDeviceName,
@@ -33,21 +33,21 @@ namespace AlraLio.DeviceServices
 
     public delegate void RemoveCommandResponseObserverDelegate(GCHandle observer, string observedDeviceName);
 
-    [DllImport(AlraLioDeviceDllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(AlraLioDeviceDllName, CallingConvention = CallingConvention.Cdecl)]
     private static extern sbyte XRDeviceCenterRegisterCommandResponseObserver(IntPtr deviceCenter, IntPtr observer,
       IntPtr observedDeviceName, XRDeviceCenterCommandResponseCallback callback, sbyte receiveInBackground);
 
-    [DllImport(AlraLioDeviceDllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(AlraLioDeviceDllName, CallingConvention = CallingConvention.Cdecl)]
     private static extern void XRDeviceCenterUnregisterCommandResponseObserver(IntPtr dc, IntPtr observer,
       IntPtr observedDeviceName);
 
-    [DllImport(AlraLioDeviceDllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(AlraLioDeviceDllName, CallingConvention = CallingConvention.Cdecl)]
     private static extern void XRDeviceCenterRunLoop(IntPtr deviceCenter);
 
-    [DllImport(AlraLioDeviceDllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(AlraLioDeviceDllName, CallingConvention = CallingConvention.Cdecl)]
     private static extern void XRDeviceCenterStopRunLoop(IntPtr deviceCenter);
 
-    [DllImport(AlraLioDeviceDllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport(AlraLioDeviceDllName, CallingConvention = CallingConvention.Cdecl)]
     private static extern void XRDeviceCenterRunLoopOnce(IntPtr deviceCenter);
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace AlraLio.DeviceServices
@@ -10,7 +11,7 @@ namespace AlraLio.DeviceServices
     private const string DllName = XRBase.AlraLioDeviceDllName;
 
     [DllImport(DllName)]
-    private static extern void XRLogSetOutputFile(System.IntPtr cStringPointerFilename);
+    private static extern void XRLogSetOutputFile(IntPtr cStringPointerFilename);
 
     [DllImport(DllName)]
     private static extern void XRLogSetLevel(XRLogLevel level);

@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace AlraLio.DeviceServices
@@ -10,9 +11,9 @@ namespace AlraLio.DeviceServices
     private IXRStringWrapper _ticket;
 
     [DllImport(AlraLioDeviceDllName)]
-    private static extern System.IntPtr XRReceiptGetTicket(System.IntPtr receiptPointer);
+    private static extern IntPtr XRReceiptGetTicket(IntPtr receiptPointer);
 
-    public XRReceiptWrapper(System.IntPtr pointer, bool releasePointerOnDispose) : base(pointer, releasePointerOnDispose)
+    public XRReceiptWrapper(IntPtr pointer, bool releasePointerOnDispose) : base(pointer, releasePointerOnDispose)
     {
     }
 
