@@ -100,8 +100,8 @@ namespace AlraLio.DeviceServices
       using (var observedDeviceNameString = new XRStringWrapper(observedDeviceName))
       {
         // The bool is passed to the library as 1 or 0.
-        var addCommandResponseObserver = XRDeviceCenterRegisterCommandResponseObserver(Pointer, GCHandle.ToIntPtr(observer), observedDeviceNameString.Pointer, callback, Convert.ToSByte(receiveInBackground));
-        if (!Convert.ToBoolean(addCommandResponseObserver))
+        var registered = XRDeviceCenterRegisterCommandResponseObserver(Pointer, GCHandle.ToIntPtr(observer), observedDeviceNameString.Pointer, callback, Convert.ToSByte(receiveInBackground));
+        if (!Convert.ToBoolean(registered))
         {
           throw new ApplicationException(string.Format("Failed to register command response observer (device: {0})", observedDeviceName));
         }

@@ -75,11 +75,11 @@ namespace AlraLio.DeviceServices
       get
       {
         using (
-            var numericValueArrayWrapper =
+            var spectralRangeArrayWrapper =
                 new XRArrayWrapper(
                     XRMeasurementColorCopySpectralRange(Pointer), true))
         {
-          return numericValueArrayWrapper.IntValues;
+          return spectralRangeArrayWrapper.IntValues;
         }
       }
     }
