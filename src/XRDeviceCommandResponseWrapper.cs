@@ -99,8 +99,7 @@ namespace AlraLio.DeviceServices
       // A zero pointer means the response has no measurement set, so null is returned instead of
       // an empty wrapper.
       if (measurementSetPointer == IntPtr.Zero) return null;
-      var measurementSetWrapper = new XRMeasurementSetWrapper(measurementSetPointer, true);
-      return measurementSetWrapper;
+      return new XRMeasurementSetWrapper(measurementSetPointer, true);
     }
 
     public IXRDataWrapper Data

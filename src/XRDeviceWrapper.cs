@@ -262,8 +262,7 @@ namespace AlraLio.DeviceServices
     /// </summary>
     private static XRReceiptWrapper GetReceipt(IntPtr receiptPointer)
     {
-      var receiptWrapper = new XRReceiptWrapper(receiptPointer, false);
-      return receiptWrapper;
+      return new XRReceiptWrapper(receiptPointer, false);
     }
 
     public IXRReceiptWrapper SendSetAttributeCommand(string attribName, string attribValue)
@@ -288,8 +287,7 @@ namespace AlraLio.DeviceServices
     public IXRReceiptWrapper SendMeasureCommand()
     {
       var receiptPointer = XRDeviceSendMeasureCommand(Pointer);
-      var receiptWrapper = new XRReceiptWrapper(receiptPointer, false);
-      return receiptWrapper;
+      return GetReceipt(receiptPointer);
     }
 
     public void SendCommandWithCallback(IXRDeviceCommandWrapper command, XRDeviceCommandResponseCallback callback,

@@ -32,8 +32,7 @@ namespace AlraLio.DeviceServices
       var colorPointer = XRMeasurementSetGetMeasurementAtIndex(Pointer, index);
       // The entry belongs to the set, so the wrapper does not release it; keep the set alive while
       // it is used.
-      var measurement = new XRMeasurementColorWrapper(colorPointer, false);
-      return measurement;
+      return new XRMeasurementColorWrapper(colorPointer, false);
     }
   }
 }
